@@ -21,6 +21,17 @@ namespace ZUGFeRDComposer
     private const string SepText = "sep=";
 
     /// <summary>
+    /// Kinds of configuration content with the number of fields each line requires.
+    /// </summary>
+    public enum ValueType
+    {
+      /// <summary>
+      /// Extraction rules: key, optional flag, operator and first pattern.
+      /// </summary>
+      ValuesMultilines = 4,
+    }
+
+    /// <summary>
     /// Gets the key, lines start with "sep=" can overwrite separator from 1 to set it to any character.
     /// Useful for .csv files.
     /// </summary>
@@ -60,6 +71,20 @@ namespace ZUGFeRDComposer
       }
       errorMessage = $"Split file '{fileToSplit}' not found!";
       return null;
+    }
+
+    /// <summary>
+    /// Split a given input string whose lines require the fields of the given value type.
+    /// </summary>
+    /// <param name="configuration">The configuration file content.</param>
+    /// <param name="valueType">The kind of content.</param>
+    /// <param name="errorMsg">Error message on error.</param>
+    /// <returns>
+    /// <c>true</c> if succeed, <c>false</c> if an error occurred.
+    /// </returns>
+    public bool Split(string configuration, ValueType valueType, out string errorMsg)
+    {
+      return Split(configuration, (int)valueType, out errorMsg);
     }
 
     /// <summary>
@@ -110,8 +135,8 @@ namespace ZUGFeRDComposer
 
                 for (int i = 0; i < parts.Length; i++)
                 {
-                  // Trim removes escape characters. 
-                  parts[i] = parts[i].ReplaceEscape().Trim();
+                  // Trim before the escapes are replaced, so escaped blanks like \n or \t stay.
+                  parts[i] = parts[i].Trim().ReplaceEscape();
 
                 }
                 // Keys become case-insensitive through lower case, while parts[0] keeps its
