@@ -106,9 +106,8 @@ namespace ZUGFeRDComposer
             }
             for (string line = filterReader.ReadLine(); line != null; line = filterReader.ReadLine())
             {
-              // Lines are appended without a separator, so the text of consecutive lines runs
-              // together with no line break.
-              resultSb.Append(line);
+              // Each line keeps its line break, so the extraction rules see the document's lines.
+              resultSb.AppendLine(line);
             }
 
             result = resultSb.ToString();

@@ -335,13 +335,13 @@ namespace s2industries.ZUGFeRD
         /// </summary>
         public void Save(Stream stream, ZUGFeRDVersion version, Profile profile, ZUGFeRDFormats format)
         {
+            if (format == ZUGFeRDFormats.UBL && version != ZUGFeRDVersion.Version23)
+            {
+                throw new NotSupportedException($"UBL is written for {ZUGFeRDVersion.Version23} only, not for {version}");
+            }
             var guideline = Codes.GuidelineID(version, profile);
             if (format == ZUGFeRDFormats.UBL)
             {
-                if (version != ZUGFeRDVersion.Version23)
-                {
-                    throw new NotSupportedException($"UBL is written for {ZUGFeRDVersion.Version23} only, not for {version}");
-                }
                 new InvoiceDescriptorUBLWriter().Save(this, stream, guideline);
             }
             else

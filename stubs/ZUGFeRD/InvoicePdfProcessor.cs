@@ -39,16 +39,51 @@ namespace s2industries.ZUGFeRD.PDF
                 var fileSpec = AttachFile(document, fileName, xml);
                 var catalog = document.Internals.Catalog;
                 catalog.Elements["/AF"] = new PdfArray(document, fileSpec.Reference);
-                catalog.Elements["/Metadata"] = CreateMetadata(document, version, profile, fileName).Reference;
-                document.Save(targetPath);
+                using (var target = new MemoryStream())
+                {
+                    document.Save(target, false);
+                    AppendMetadata(document, target, CreateMetadata(version, profile, fileName));
+                    File.WriteAllBytes(targetPath, target.ToArray());
+                }
             });
+        }
+
+        /// <summary>
+        /// PDFsharp writes metadata of its own when it saves, so the invoice's metadata stream and
+        /// the catalog that points to it are appended as an incremental update.
+        /// </summary>
+        private static void AppendMetadata(PdfDocument document, MemoryStream target, byte[] xmp)
+        {
+            var pdf = Encoding.ASCII.GetString(target.ToArray());
+            var startXref = pdf.Substring(pdf.LastIndexOf("startxref", StringComparison.Ordinal) + 9).Trim().Split('\n')[0].Trim();
+            var catalog = document.Internals.Catalog;
+            var catalogNumber = catalog.Reference.ObjectNumber;
+            var metadataNumber = int.Parse(pdf.Substring(pdf.LastIndexOf("/Size", StringComparison.Ordinal) + 5).TrimStart().Split('/', '>', ' ', '\n')[0]);
+            catalog.Elements["/Metadata"] = new PdfLiteral($"{metadataNumber} 0 R");
+
+            target.Position = target.Length;
+            var metadataOffset = target.Position;
+            Write(target, $"{metadataNumber} 0 obj\n<</Type/Metadata/Subtype/XML/Length {xmp.Length}>>\nstream\n");
+            target.Write(xmp, 0, xmp.Length);
+            Write(target, "\nendstream\nendobj\n");
+            var catalogOffset = target.Position;
+            document.Internals.WriteObject(target, catalog);
+            var xrefOffset = target.Position;
+            Write(target, $"xref\n0 1\n0000000000 65535 f \n{catalogNumber} 1\n{catalogOffset:D10} 00000 n \n{metadataNumber} 1\n{metadataOffset:D10} 00000 n \n");
+            Write(target, $"trailer\n<</Size {metadataNumber + 1}/Root {catalogNumber} 0 R/Info {document.Info.Reference.ObjectNumber} 0 R/Prev {startXref}>>\nstartxref\n{xrefOffset}\n%%EOF\n");
+        }
+
+        private static void Write(Stream stream, string text)
+        {
+            var bytes = Encoding.ASCII.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         private static PdfDictionary AttachFile(PdfDocument document, string fileName, byte[] data)
         {
             var embeddedFile = new PdfDictionary(document);
             embeddedFile.Elements.SetName("/Type", "/EmbeddedFile");
-            embeddedFile.Elements.SetName("/Subtype", "/text#2Fxml");
+            embeddedFile.Elements.SetName("/Subtype", "/text/xml");
             var parameters = new PdfDictionary(document);
             parameters.Elements.SetInteger("/Size", data.Length);
             parameters.Elements.SetDateTime("/ModDate", DateTime.Now);
@@ -81,7 +116,7 @@ namespace s2industries.ZUGFeRD.PDF
             return fileSpec;
         }
 
-        private static PdfDictionary CreateMetadata(PdfDocument document, ZUGFeRDVersion version, Profile profile, string fileName)
+        private static byte[] CreateMetadata(ZUGFeRDVersion version, Profile profile, string fileName)
         {
             var ns = version == ZUGFeRDVersion.Version20
                 ? "urn:zugferd:pdfa:CrossIndustryDocument:invoice:2p0#"
@@ -102,12 +137,7 @@ namespace s2industries.ZUGFeRD.PDF
                 + " </rdf:RDF>\n"
                 + "</x:xmpmeta>\n"
                 + "<?xpacket end=\"w\"?>";
-            var metadata = new PdfDictionary(document);
-            metadata.Elements.SetName("/Type", "/Metadata");
-            metadata.Elements.SetName("/Subtype", "/XML");
-            metadata.CreateStream(new UTF8Encoding(false).GetBytes(xmp));
-            document.Internals.AddObject(metadata);
-            return metadata;
+            return new UTF8Encoding(false).GetBytes(xmp);
         }
     }
 }
