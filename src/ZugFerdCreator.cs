@@ -1124,13 +1124,13 @@ namespace ZUGFeRDComposer
                     $"Composer: To pay: Grand Total - prepaid =  {grandTotalGross.ToCIString()} - {totalAmountAlreadyPaid.ToCIString()} = {totalToPayCalc.ToCIString()}");
 
                 // Supplied totals may differ from the calculated ones by at most the configured
-                // tolerance. Note that the net check compares against lineTotal, not the tax base
-                // after total allowances.
+                // tolerance. The net total (BT-109) is the tax base after total allowances and
+                // charges.
                 if (totalWithoutVatProvided != null &&
-                    Math.Abs(totalWithoutVatProvided.Value - lineTotal) > sumTolerance)
+                    Math.Abs(totalWithoutVatProvided.Value - grandTotal) > sumTolerance)
                 {
                     errorMsg =
-                        $"Composer: Total sum without vat differs from calculated value:BT-{BTNumber.Get(ContentExtractor.AllowedKeys.total_without_vat)}!  {totalWithoutVatProvided.Value} != {lineTotal}";
+                        $"Composer: Total sum without vat differs from calculated value:BT-{BTNumber.Get(ContentExtractor.AllowedKeys.total_without_vat)}!  {totalWithoutVatProvided.Value} != {grandTotal}";
                     return false;
                 }
 
@@ -1153,7 +1153,7 @@ namespace ZUGFeRDComposer
                 // consumers of the extractor see the calculated values.
                 if (totalWithoutVatProvided == null)
                 {
-                    _ext.SetKey(ContentExtractor.AllowedKeys.total_without_vat, lineTotal.ToString(_formatInfo));
+                    _ext.SetKey(ContentExtractor.AllowedKeys.total_without_vat, grandTotal.ToString(_formatInfo));
                 }
 
                 if (totalWithVatProvided == null)
