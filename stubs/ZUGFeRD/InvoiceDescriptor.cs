@@ -136,12 +136,17 @@ namespace s2industries.ZUGFeRD
 
         public void AddSpecifiedTradeAllowance(CurrencyCodes currency, decimal basisAmount, decimal actualAmount, decimal chargePercentage, string reason)
         {
-            AllowanceCharges.Add(new TradeAllowanceCharge { ChargeIndicator = false, Currency = currency, BasisAmount = basisAmount, ActualAmount = actualAmount, ChargePercentage = chargePercentage, Reason = reason });
+            Add(false, currency, basisAmount, actualAmount, chargePercentage, reason);
         }
 
         public void AddSpecifiedTradeCharge(CurrencyCodes currency, decimal basisAmount, decimal actualAmount, decimal chargePercentage, string reason)
         {
-            AllowanceCharges.Add(new TradeAllowanceCharge { ChargeIndicator = true, Currency = currency, BasisAmount = basisAmount, ActualAmount = actualAmount, ChargePercentage = chargePercentage, Reason = reason });
+            Add(true, currency, basisAmount, actualAmount, chargePercentage, reason);
+        }
+
+        private void Add(bool isCharge, CurrencyCodes currency, decimal basisAmount, decimal actualAmount, decimal chargePercentage, string reason)
+        {
+            AllowanceCharges.Add(new TradeAllowanceCharge { ChargeIndicator = isCharge, Currency = currency, BasisAmount = basisAmount, ActualAmount = actualAmount, ChargePercentage = chargePercentage, Reason = reason });
         }
     }
 

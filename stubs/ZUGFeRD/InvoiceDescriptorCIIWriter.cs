@@ -108,13 +108,10 @@ namespace s2industries.ZUGFeRD
             End();
             End();
             Start("SpecifiedLineTradeDelivery");
-            Start("BilledQuantity");
-            _writer.WriteAttributeString("unitCode", Codes.Code(item.UnitCode));
-            _writer.WriteString(Codes.Number(item.BilledQuantity));
-            End();
+            Element("BilledQuantity", Codes.Number(item.BilledQuantity), "unitCode", Codes.Code(item.UnitCode));
             End();
             Start("SpecifiedLineTradeSettlement");
-            WriteTax(item.Tax);
+            WriteTax("ApplicableTradeTax", item.Tax);
             foreach (var allowanceCharge in item.AllowanceCharges)
             {
                 WriteAllowanceCharge(allowanceCharge);
@@ -198,10 +195,7 @@ namespace s2industries.ZUGFeRD
             Element("ChargeTotalAmount", Codes.Amount(desc.ChargeTotalAmount));
             Element("AllowanceTotalAmount", Codes.Amount(desc.AllowanceTotalAmount));
             Element("TaxBasisTotalAmount", Codes.Amount(desc.TaxBasisAmount));
-            Start("TaxTotalAmount");
-            _writer.WriteAttributeString("currencyID", desc.Currency.ToString());
-            _writer.WriteString(Codes.Amount(desc.TaxTotalAmount));
-            End();
+            Element("TaxTotalAmount", Codes.Amount(desc.TaxTotalAmount), "currencyID", desc.Currency.ToString());
             if (desc.RoundingAmount.HasValue)
             {
                 Element("RoundingAmount", Codes.Amount(desc.RoundingAmount.Value));
@@ -213,9 +207,9 @@ namespace s2industries.ZUGFeRD
             End();
         }
 
-        private void WriteTax(Tax tax)
+        private void WriteTax(string name, Tax tax)
         {
-            Start("ApplicableTradeTax");
+            Start(name);
             Element("TypeCode", tax.TypeCode.ToString());
             Element("CategoryCode", tax.CategoryCode.ToString());
             Element("RateApplicablePercent", Codes.Number(tax.Percent));
@@ -234,11 +228,7 @@ namespace s2industries.ZUGFeRD
             Element("Reason", allowanceCharge.Reason);
             if (allowanceCharge.Tax != null)
             {
-                Start("CategoryTradeTax");
-                Element("TypeCode", allowanceCharge.Tax.TypeCode.ToString());
-                Element("CategoryCode", allowanceCharge.Tax.CategoryCode.ToString());
-                Element("RateApplicablePercent", Codes.Number(allowanceCharge.Tax.Percent));
-                End();
+                WriteTax("CategoryTradeTax", allowanceCharge.Tax);
             }
             End();
         }
@@ -300,19 +290,13 @@ namespace s2industries.ZUGFeRD
             if (!string.IsNullOrEmpty(electronicAddress?.Address))
             {
                 Start("URIUniversalCommunication");
-                Start("URIID");
-                _writer.WriteAttributeString("schemeID", electronicAddress.ElectronicAddressSchemeID.ToString());
-                _writer.WriteString(electronicAddress.Address);
-                End();
+                Element("URIID", electronicAddress.Address, "schemeID", electronicAddress.ElectronicAddressSchemeID.ToString());
                 End();
             }
             foreach (var registration in taxRegistrations ?? new List<TaxRegistration>())
             {
                 Start("SpecifiedTaxRegistration");
-                Start("ID");
-                _writer.WriteAttributeString("schemeID", registration.SchemeID.ToString());
-                _writer.WriteString(registration.No);
-                End();
+                Element("ID", registration.No, "schemeID", registration.SchemeID.ToString());
                 End();
             }
             End();
@@ -348,6 +332,17 @@ namespace s2industries.ZUGFeRD
             {
                 _writer.WriteElementString("ram", name, Ram, value);
             }
+        }
+
+        /// <summary>
+        /// Writes a ram element with text and one attribute.
+        /// </summary>
+        private void Element(string name, string value, string attribute, string attributeValue)
+        {
+            Start(name);
+            _writer.WriteAttributeString(attribute, attributeValue);
+            _writer.WriteString(value);
+            End();
         }
 
         private void Start(string name) => _writer.WriteStartElement("ram", name, Ram);

@@ -174,10 +174,7 @@ namespace s2industries.ZUGFeRD
         {
             Start("InvoiceLine");
             Element("ID", item.LineID);
-            Start("InvoicedQuantity", "cbc");
-            _writer.WriteAttributeString("unitCode", Codes.Code(item.UnitCode));
-            _writer.WriteString(Codes.Number(item.BilledQuantity));
-            End();
+            Element("InvoicedQuantity", Codes.Number(item.BilledQuantity), "unitCode", Codes.Code(item.UnitCode));
             Amount("LineExtensionAmount", item.LineTotalAmount);
             foreach (var allowanceCharge in item.AllowanceCharges)
             {
@@ -238,10 +235,7 @@ namespace s2industries.ZUGFeRD
             Start("Party");
             if (!string.IsNullOrEmpty(electronicAddress?.Address))
             {
-                Start("EndpointID", "cbc");
-                _writer.WriteAttributeString("schemeID", electronicAddress.ElectronicAddressSchemeID.ToString());
-                _writer.WriteString(electronicAddress.Address);
-                End();
+                Element("EndpointID", electronicAddress.Address, "schemeID", electronicAddress.ElectronicAddressSchemeID.ToString());
             }
             PartyIdentification(party.ID, null);
             PartyIdentification(party.GlobalID, null);
@@ -279,10 +273,7 @@ namespace s2industries.ZUGFeRD
                 return;
             }
             Start("PartyIdentification");
-            Start("ID", "cbc");
-            if (schemeID != null) _writer.WriteAttributeString("schemeID", schemeID);
-            _writer.WriteString(id);
-            End();
+            Element("ID", id, "schemeID", schemeID);
             End();
         }
 
@@ -319,10 +310,7 @@ namespace s2industries.ZUGFeRD
 
         private void Amount(string name, decimal value, Func<decimal, string> format = null)
         {
-            Start(name, "cbc");
-            _writer.WriteAttributeString("currencyID", _currency);
-            _writer.WriteString((format ?? Codes.Amount)(value));
-            End();
+            Element(name, (format ?? Codes.Amount)(value), "currencyID", _currency);
         }
 
         /// <summary>
@@ -334,6 +322,17 @@ namespace s2industries.ZUGFeRD
             {
                 _writer.WriteElementString("cbc", name, Cbc, value);
             }
+        }
+
+        /// <summary>
+        /// Writes a cbc element with text and one attribute, which is left out when it has no value.
+        /// </summary>
+        private void Element(string name, string value, string attribute, string attributeValue)
+        {
+            Start(name, "cbc");
+            if (attributeValue != null) _writer.WriteAttributeString(attribute, attributeValue);
+            _writer.WriteString(value);
+            End();
         }
 
         private void Start(string name, string prefix = "cac") => _writer.WriteStartElement(prefix, name, prefix == "cac" ? Cac : Cbc);
