@@ -57,10 +57,11 @@ namespace ZUGFeRDComposer.Tests
     [Fact]
     public void LineAndDocumentAllowancesAndCharges()
     {
+      const string percentRule = "allowance_percent;1;#;Discount %:;\\n";
       var text = Example("Item 1 VAT: 19 %\n", "Item 1 VAT: 19 %\nItem 1 discount: 76,00\nItem 1 discount reason: Loyalty\n")
         .Replace("Total net: 1.260,00\nTotal gross: 1.499,40\nAmount due: 1.499,40\n",
           "Discount %: 10\nDiscount reason: Volume\nDiscount VAT: 19\nTotal net: 1.065,60\nTotal gross: 1.268,06\n");
-      var result = Create(text, "allowance_percent;1;#;Discount %:;\\n");
+      var result = Create(text, percentRule);
       Assert.True(result.ok, result.error);
       var line = result.invoice.TradeLineItems[0];
       Assert.Equal(684m, line.LineTotalAmount);
@@ -73,14 +74,14 @@ namespace ZUGFeRDComposer.Tests
       Assert.Equal(1065.60m, result.invoice.TaxBasisAmount);
       Assert.Equal(202.46m, result.invoice.TaxTotalAmount);
 
-      var combined = Create(text.Replace("Item 1 discount: 76,00", "Item 1 correction: -76,00"), "allowance_percent;1;#;Discount %:;\\n\nitem_allowance_charge_amount;1;#;Item # correction:;\\n");
+      var combined = Create(text.Replace("Item 1 discount: 76,00", "Item 1 correction: -76,00"), percentRule + "\nitem_allowance_charge_amount;1;#;Item # correction:;\\n");
       Assert.True(combined.ok, combined.error);
       Assert.Equal((684m, false), (combined.invoice.TradeLineItems[0].LineTotalAmount, combined.invoice.TradeLineItems[0].AllowanceCharges.Single().ChargeIndicator));
-      var negative = Create(text.Replace("Item 1 discount: 76,00", "Item 1 discount: -76,00"), "allowance_percent;1;#;Discount %:;\\n");
+      var negative = Create(text.Replace("Item 1 discount: 76,00", "Item 1 discount: -76,00"), percentRule);
       Assert.Equal("Composer: 'item_allowance_amount' must be positive for item:1", negative.error);
-      var noReason = Create(text.Replace("Discount reason: Volume\n", "").Replace("Item 1 discount reason: Loyalty\n", ""), "allowance_percent;1;#;Discount %:;\\n");
+      var noReason = Create(text.Replace("Discount reason: Volume\n", "").Replace("Item 1 discount reason: Loyalty\n", ""), percentRule);
       Assert.Equal("Composer: No reason for discount/charge for item:1", noReason.error);
-      var both = Create(text + "Discount: 5,00\n", "allowance_percent;1;#;Discount %:;\\n");
+      var both = Create(text + "Discount: 5,00\n", percentRule);
       Assert.Equal("Composer: 'allowance_amount' and 'allowance_percent' are both set for total discount/charge", both.error);
     }
 
