@@ -45,7 +45,8 @@ namespace ZUGFeRDComposer.Tests
     [Fact]
     public void MessageBoxShowsSuccessAndFailure()
     {
-      var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 800x600x24") { UseShellExecute = false, RedirectStandardOutput = true });
+      // -noreset: the server must not reset when an xdotool search disconnects while the program connects.
+      var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -noreset -screen 0 800x600x24") { UseShellExecute = false, RedirectStandardOutput = true });
       try
       {
         var display = ":" + xvfb.StandardOutput.ReadLine();
