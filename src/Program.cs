@@ -394,7 +394,7 @@ namespace ZUGFeRDComposer
           {
             log.Info("Starting XML validation...");
             var validationOptions = cmdArgs.ValidateReportHtml ? Validate.ValidateOptions.CreateHtmlReport : Validate.ValidateOptions.None;
-            var validateResult = Validate.DoValidate(outxRechnungFile, Path.GetDirectoryName(outxRechnungFile), validationOptions);
+            var validateResult = Validate.DoValidate(outxRechnungFile, Path.GetDirectoryName(Path.GetFullPath(outxRechnungFile)), validationOptions);
             if (!validateResult.Success)
             {
               log.Error("XML validation failed: " + validateResult.ErrorMsg);

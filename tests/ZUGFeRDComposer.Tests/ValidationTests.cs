@@ -15,8 +15,8 @@ namespace ZUGFeRDComposer.Tests
       {
         composer.Write("invoice.txt", Composer.ExampleInvoice);
         composer.Environment["JAVA_HOME"] = Path.Combine(Composer.ExeFolder, "Validator");
-        Assert.Equal(0, composer.Run("/IT", "invoice.txt", "/OX", "out/inv.xml", "/v", "/vH"));
-        Assert.Contains("Verdict: <b>acceptable</b>", composer.Read("out/inv-report.html"));
+        Assert.Equal(0, composer.Run("/IT", "invoice.txt", "/OX", "inv.xml", "/v", "/vH"));
+        Assert.Contains("Verdict: <b>acceptable</b>", composer.Read("inv-report.html"));
       }
     }
 
