@@ -123,7 +123,7 @@ namespace ZUGFeRDComposer
             [BTNumber(102, true)] charge_tax_category_code,
             [BTNumber(103, false)] charge_tax_rate,
 
-            [BTNumber("92/94")] allowance_charge_amount,
+            [BTNumber("92/99")] allowance_charge_amount,
             [BTNumber("94/101")] allowance_charge_percent,
             [BTNumber("97/104", true)] allowance_charge_reason,
             [BTNumber("95/102", true)] allowance_charge_tax_category_code,
@@ -480,13 +480,13 @@ namespace ZUGFeRDComposer
                             // trimmed. Neither marker is included.
                             string tmp = content.Substring(index + arg1Length, startPos - index - arg1Length).Trim();
 
-                            if (!string.IsNullOrEmpty(strData))
+                            if (!string.IsNullOrEmpty(strData) && !string.IsNullOrEmpty(tmp))
                             {
                                 errorMsg = $"Composer: The key/pos '{key}/{pos}' with value '{tmp}' is already defined with the value '{strData}'";
                                 log.Error(errorMsg);
                                 return false;
                             }
-                            strData = tmp;
+                            strData = string.IsNullOrEmpty(tmp) ? strData : tmp;
                             index += arg1Length;
                         }
                         else

@@ -33,7 +33,7 @@ namespace ZUGFeRDComposer
           return true;
         }
       }
-      else if (Enum.TryParse(enumNameOrCode, ignoreCase, out value))
+      else if (Enum.TryParse(enumNameOrCode, ignoreCase, out value) && Enum.IsDefined(typeof(T), value))
       {
         return true;
       }

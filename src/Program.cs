@@ -100,7 +100,9 @@ namespace ZUGFeRDComposer
               log.Warn("Failed to read file directly, trying with a temporary copy.");
               // The copy keeps the source extension, because the filter is chosen by extension and
               // the temp file name alone would not match it.
-              tempFilterFileName = Path.ChangeExtension(Path.GetTempFileName(), Path.GetExtension(cmdArgs.InputFilterFile));
+              string emptyTempFileName = Path.GetTempFileName();
+              tempFilterFileName = Path.ChangeExtension(emptyTempFileName, Path.GetExtension(cmdArgs.InputFilterFile));
+              File.Delete(emptyTempFileName);
               File.Copy(cmdArgs.InputFilterFile, tempFilterFileName, true);
               filterReader = new FilterReader(tempFilterFileName, String.Empty, filterReaderOptions);
             }
@@ -235,6 +237,7 @@ namespace ZUGFeRDComposer
         {
           //Error was printed by ParseArguments
           log.Warn("Failed to parse command line arguments.");
+          isResultOk = false;
           // Returning here skips the catch block. The finally block still runs, and with
           // outputJobLogFile still null the CSV line goes to the console.
           return 1;
@@ -329,7 +332,7 @@ namespace ZUGFeRDComposer
         Static.GetAndCreateFullPath(outputClipboardContent);
         log.Info("Output directories verified and created.");
 
-        if (outputJobLogFile != null)
+        if (outputJobLogFile != null || cmdArgs.ShowMessageBoxOk || cmdArgs.ShowMessageBoxError)
         {
           // Missing keys become empty strings so the CSV line keeps a fixed column count.
           invoiceNr = contentExtractor.GetKey(ContentExtractor.AllowedKeys.invoice_nr) ?? "";
@@ -480,7 +483,9 @@ namespace ZUGFeRDComposer
         //Write success or failure to log file
         string Result = isResultOk ? "OK" : "ERROR";
         // The columns must stay in the order of the header written below.
-        string resultCSVLine = dtNow + ";" + Result + ";" + messageText + ";" + invoiceNr + ";" + invoiceDate +";" + invoiceBuyerName + ";" + invoiceWithVat + ";"+ invoiceTotalToPay;
+        // Extracted fields are quoted like the message, so a ';' or '"' in them keeps the columns.
+        string CsvField(string field) => field.Contains(";") || field.Contains("\"") ? "\"" + field.Replace("\"", "\"\"") + "\"" : field;
+        string resultCSVLine = dtNow + ";" + Result + ";" + messageText + ";" + CsvField(invoiceNr) + ";" + CsvField(invoiceDate) +";" + CsvField(invoiceBuyerName) + ";" + CsvField(invoiceWithVat) + ";"+ CsvField(invoiceTotalToPay);
 
         if (outputJobLogFile != null)
         {

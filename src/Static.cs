@@ -189,7 +189,7 @@ namespace ZUGFeRDComposer
           {
             // Reads up to the terminating null character that CF_UNICODETEXT data carries.
             result = Marshal.PtrToStringUni(pchData);
-            GlobalUnlock(pchData);
+            GlobalUnlock(hClipboardData);
           }
         }
         // Reached on every path after a successful open, so the clipboard is released for other

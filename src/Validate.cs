@@ -51,9 +51,9 @@ namespace ZUGFeRDComposer
     /// <summary>
     /// Lookup order is settings JavaHome first, then the JAVA_HOME environment variable. The
     /// validator folder comes from settings or from an upward search. The scenario file is taken as
-    /// configured or relative to the validator folder. The report path is derived from xmlFile, for
-    /// example "C:\a\inv.xml" gives "C:\a\inv-report.html", and the XML report path swaps in
-    /// ".xml".
+    /// configured or relative to the validator folder. The report path is the validator's results
+    /// folder with xmlFile's name, for example "C:\a\inv.xml" with results in "C:\r" gives
+    /// "C:\r\inv-report.html", and the XML report path swaps in ".xml".
     /// </summary>
     public static ValidateResults DoValidate(string xmlFile, string resultPath, ValidateOptions opts)
     {
@@ -152,7 +152,7 @@ namespace ZUGFeRDComposer
         log.Info("Using validator JAR: " + validatorJar);
 
         // Report paths
-        string reportFile = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(xmlFile), Path.GetFileNameWithoutExtension(xmlFile)) + "-report.html"); // validator writes to xmlFile-report.html
+        string reportFile = Path.GetFullPath(Path.Combine(validatorResultPath, Path.GetFileNameWithoutExtension(xmlFile)) + "-report.html"); // validator writes to xmlFile-report.html in its -o folder
 
         // The path is made absolute because the process runs with the validator folder as its
         // working directory, where a relative path would resolve differently.

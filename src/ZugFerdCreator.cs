@@ -361,7 +361,7 @@ namespace ZUGFeRDComposer
             calculatedNetAmount += isDiscount ? -lineCharge : lineCharge;
 
             // BT-148: Always the same as item amount - undiscounted no allowances!
-            var grossUnitPrice = calculatedNetAmount / quantity;
+            var grossUnitPrice = unchangedNetAmount / quantity;
             var item = desc.AddTradeLineItem(itemId, name, grossUnitPrice, unit,
                 description, null, nettoPrice, quantity,
                 calculatedNetAmount,

@@ -58,6 +58,7 @@ namespace ZUGFeRDComposer.Tests
     {
       Extract("invoice_nr;0;#;Nr:;\\n", "Nr: 1\nNr: 2\n", false);
       Assert.Contains("The key/pos 'invoice_nr/0' with value '2' is already defined with the value '1'", LastError);
+      Assert.Equal("1", Extract("invoice_nr;0;#;Nr:;\\n", "Nr: 1\nNr: \n").GetKey(AllowedKeys.invoice_nr));
       Extract("invoice_nr;0;#;Nr:;\\n", "Invoice\n", false);
       Assert.Equal("Start Pattern: Nr: for key: invoice_nr not found in content", LastError);
       Extract("invoice_note;1;#;Note:;\\n", "Note: no line end", false);

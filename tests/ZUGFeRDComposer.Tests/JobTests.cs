@@ -23,6 +23,7 @@ namespace ZUGFeRDComposer.Tests
         Assert.Equal(1, composer.Run("/?"));
         Assert.Contains("ZUGFeRDComposer [options]", composer.Output);
         Assert.Contains(" /IT : filename of a text file", composer.Output);
+        Assert.Contains(";ERROR;", composer.Output);
       }
     }
 

@@ -64,7 +64,7 @@ namespace ZUGFeRDComposer.Tests
       var result = Create(text, percentRule);
       Assert.True(result.ok, result.error);
       var line = result.invoice.TradeLineItems[0];
-      Assert.Equal(684m, line.LineTotalAmount);
+      Assert.Equal((684m, 95m), (line.LineTotalAmount, line.GrossUnitPrice));
       var lineAllowance = line.AllowanceCharges.Single();
       Assert.False(lineAllowance.ChargeIndicator);
       Assert.Equal((760m, 76m, 10m, "Loyalty"), (lineAllowance.BasisAmount, lineAllowance.ActualAmount, lineAllowance.ChargePercentage, lineAllowance.Reason));
