@@ -129,12 +129,12 @@ namespace ZUGFeRDComposer
             }
           }
         }
-        catch (Exception ecx)
+        catch (Exception ex)
         {
-          log.Error("Exception in IFilter extraction: " + ecx.Message);
+          log.Error("Exception in IFilter extraction: " + ex.Message);
           // The original exception is not kept as the inner exception, so only its message reaches
           // the job log.
-          throw new Exception("Exception call in IFIlterCmd:" + ecx.Message);
+          throw new Exception("Exception call in IFIlterCmd:" + ex.Message);
         }
       }
       else
@@ -151,10 +151,10 @@ namespace ZUGFeRDComposer
 
           log.Debug($"Text file read successfully, length: {result.Length}, encoding: {encoding.EncodingName}");
         }
-        catch (Exception ecx)
+        catch (Exception ex)
         {
-          log.Error($"Invalid encoding '{cmdArgs.TextFileEncoding}': {ecx.Message}");
-          throw new Exception($"Invalid encoding '{cmdArgs.TextFileEncoding}': {ecx.Message}");
+          log.Error($"Invalid encoding '{cmdArgs.TextFileEncoding}': {ex.Message}");
+          throw new Exception($"Invalid encoding '{cmdArgs.TextFileEncoding}': {ex.Message}");
         }
       }
 
@@ -174,13 +174,13 @@ namespace ZUGFeRDComposer
 
       string log4netFile = entrypath + Path.DirectorySeparatorChar + "log4net.config";
       // This value is overwritten below before it is used.
-      string jobLogFile = Environment.ExpandEnvironmentVariables(Settings.Default.Log4NetFile);
+      string log4NetLogFile = Environment.ExpandEnvironmentVariables(Settings.Default.Log4NetFile);
 
       string messageText = "";
       DateTime applicationStart = DateTime.Now;
       string dtNow = applicationStart.ToString("yyyy-MM-dd_HH-mm-ss");
 
-      string outputFile = null;
+      string outputPdfFile = null;
       string outxRechnungFile = null;
       string outputFilterFile = null;
       string outputJobLogFile = null;
@@ -198,8 +198,8 @@ namespace ZUGFeRDComposer
       bool isResultOk = true;
 
       //Always start a log output for the log4net
-      jobLogFile = Environment.ExpandEnvironmentVariables(@"%ALLUSERSPROFILE%\" + applicationName + "\\" + applicationName + ".log");
-      GlobalContext.Properties["LogName"] = jobLogFile;
+      log4NetLogFile = Environment.ExpandEnvironmentVariables(@"%ALLUSERSPROFILE%\" + applicationName + "\\" + applicationName + ".log");
+      GlobalContext.Properties["LogName"] = log4NetLogFile;
 
       //Configure log for debugging purpose and create log4net logger for this application
       log4net.Config.XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(log4netFile));
@@ -217,8 +217,8 @@ namespace ZUGFeRDComposer
       // later. All time values come from one timestamp, so every expanded name in a run matches.
       Dictionary<string, string> macroDictionary = new Dictionary<string, string>()
         {
-            {"I","unknown" },
-            {"R","unknown" },
+            {MacroForInputFile,"unknown" },
+            {MacroForResult,"unknown" },
             {"Date", now.ToString("yyyyMMdd") },
             {"Time",now.ToString("HHmmss") },
             {"d",now.Day.ToString("00")},
@@ -316,7 +316,7 @@ namespace ZUGFeRDComposer
         //Prepare filenames
         outputFilterFile = contentExtractor.ExpandMacros(cmdArgs.OutputFilterFile, macroDictionary, true);
         outxRechnungFile = contentExtractor.ExpandMacros(cmdArgs.OutputXRechnungFile, macroDictionary, true);
-        outputFile = contentExtractor.ExpandMacros(cmdArgs.OutputPDFFile, macroDictionary, true);
+        outputPdfFile = contentExtractor.ExpandMacros(cmdArgs.OutputPDFFile, macroDictionary, true);
         outputJobLogFile = contentExtractor.ExpandMacros(cmdArgs.OutputJobLogFile, macroDictionary, true);
         outputExtractResults = contentExtractor.ExpandMacros(cmdArgs.OutputExtractResultsFile, macroDictionary, true);
         outputClipboardContent = contentExtractor.ExpandMacros(cmdArgs.OutputClipboardContent, macroDictionary, true);
@@ -325,7 +325,7 @@ namespace ZUGFeRDComposer
         //
         //create destination path if not exist
         Static.GetAndCreateFullPath(outxRechnungFile);
-        Static.GetAndCreateFullPath(outputFile);
+        Static.GetAndCreateFullPath(outputPdfFile);
         Static.GetAndCreateFullPath(outputFilterFile);
         Static.GetAndCreateFullPath(outputJobLogFile);
         Static.GetAndCreateFullPath(outputExtractResults);
@@ -371,12 +371,12 @@ namespace ZUGFeRDComposer
 
         try
         {
-          using (var rdr = new MemoryStream())
+          using (var xmlStream = new MemoryStream())
           {
-            invoice.Save(rdr, cmdArgs.ZugferdVer, cmdArgs.ZUGFeRDProfile, cmdArgs.ZUGFeRDFormat);
+            invoice.Save(xmlStream, cmdArgs.ZugferdVer, cmdArgs.ZUGFeRDProfile, cmdArgs.ZUGFeRDFormat);
             // The same XML bytes are used for the file written below. The PDF step serializes the
             // invoice again on its own.
-            invoiceData = rdr.ToArray();
+            invoiceData = xmlStream.ToArray();
             log.Info($"XML Data created. Length: {invoiceData.Length} with options: Version:{cmdArgs.ZugferdVer}, Profile:{cmdArgs.ZUGFeRDProfile}, Format:{cmdArgs.ZUGFeRDFormat}");
           }
         }
@@ -409,18 +409,18 @@ namespace ZUGFeRDComposer
 
         //
         // Embed xml file in PDF
-        if (outputFile != null)
+        if (outputPdfFile != null)
         {
-          log.Info("Embedding XML data into PDF file: " + outputFile);
+          log.Info("Embedding XML data into PDF file: " + outputPdfFile);
 
           try
           {
             // The input PDF is copied over any existing output first; the embedding call then
             // receives both paths.
-            File.Copy(cmdArgs.InputPDFFile, outputFile, true);
+            File.Copy(cmdArgs.InputPDFFile, outputPdfFile, true);
 
             InvoicePdfProcessor.SaveToPdfAsync(
-              outputFile
+              outputPdfFile
               , cmdArgs.ZugferdVer
               , cmdArgs.ZUGFeRDProfile
               , cmdArgs.ZUGFeRDFormat,
@@ -428,7 +428,7 @@ namespace ZUGFeRDComposer
                     invoice,
                     null
             ).Wait();
-            log.Info("XML data successfully embedded into PDF: " + outputFile);
+            log.Info("XML data successfully embedded into PDF: " + outputPdfFile);
           }
           catch (Exception ex)
           {
@@ -447,7 +447,7 @@ namespace ZUGFeRDComposer
       catch (Exception ex)
       {
         messageText = ex.Message;
-        log.Error(string.Format("{0}", ex));
+        log.Error(ex.ToString());
         isResultOk = false;
         return 1;
       }
@@ -531,7 +531,7 @@ namespace ZUGFeRDComposer
           // if no other parameter, open explorer
           if (cmdArgs.OpenExplorer)
           {
-            string openFile = outputFile ?? outxRechnungFile;
+            string openFile = outputPdfFile ?? outxRechnungFile;
             if (openFile != null)
             {
               // The trailing backslash makes Process.Start open the folder in Explorer instead of
@@ -559,7 +559,7 @@ namespace ZUGFeRDComposer
           if (cmdArgs.OpenLog4Net)
           {
             // When the job fails, the log4net log file is opened with its associated program.
-            Process.Start(jobLogFile);
+            Process.Start(log4NetLogFile);
           }
 
           if (cmdArgs.ShowMessageBoxError)
