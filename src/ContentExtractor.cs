@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using static ZUGFeRDComposer.ContentExtractor;
 
 namespace ZUGFeRDComposer
 {
@@ -199,10 +198,9 @@ namespace ZUGFeRDComposer
                     {
                         string macro = input.Substring(startMacroPos + 1, i - startMacroPos - 1);
                         string? value;
-                        string? value2;
-                        if (additionalMacros != null && additionalMacros.TryGetValue(macro, out value2))
+                        if (additionalMacros != null && additionalMacros.TryGetValue(macro, out var macroValue))
                         {
-                            value = value2 ?? string.Empty;
+                            value = macroValue ?? string.Empty;
                         }
                         else if (Enum<AllowedKeys>.TryParseExact(macro, true, out var macroKey))
                         {
@@ -225,7 +223,6 @@ namespace ZUGFeRDComposer
                                 // Characters not allowed in file names are each turned into '_',
                                 // so expanded values can be used directly in a file name, e.g.
                                 // "A/B" becomes "A_B".
-                                char[] invalidPathChars = Path.GetInvalidPathChars();
                                 char[] invalidFileChars = Path.GetInvalidFileNameChars();
                                 value = string.Join("_", value.Split(invalidFileChars));
                             }
@@ -456,21 +453,21 @@ namespace ZUGFeRDComposer
                     {
                         if ((index = content.IndexOf(arg1, index)) >= 0)
                         {
-                            int startPos;
+                            int endPos;
                             if (op == "#")
                             {
-                                startPos = content.IndexOf(arg2, index + arg1Length);
+                                endPos = content.IndexOf(arg2, index + arg1Length);
                             }
                             else
                             {
                                 // For "c", the value ends at the first occurrence of any single
                                 // character of arg2, e.g. arg2 "\n;" stops at a newline or a
                                 // semicolon.
-                                startPos = content.IndexOfAny(arg2?.ToCharArray(), index + arg1Length);
+                                endPos = content.IndexOfAny(arg2?.ToCharArray(), index + arg1Length);
                             }
                             // A start pattern with no end after it fails the whole extraction,
                             // even for optional entries.
-                            if (startPos < 0)
+                            if (endPos < 0)
                             {
                                 errorMsg = $"Composer: End Pattern or character: {arg2} for key: {key} not found in content";
                                 log.Error(errorMsg);
@@ -478,15 +475,15 @@ namespace ZUGFeRDComposer
                             }
                             // Text between the end of the start pattern and the end marker,
                             // trimmed. Neither marker is included.
-                            string tmp = content.Substring(index + arg1Length, startPos - index - arg1Length).Trim();
+                            string capture = content.Substring(index + arg1Length, endPos - index - arg1Length).Trim();
 
-                            if (!string.IsNullOrEmpty(strData) && !string.IsNullOrEmpty(tmp))
+                            if (!string.IsNullOrEmpty(strData) && !string.IsNullOrEmpty(capture))
                             {
-                                errorMsg = $"Composer: The key/pos '{key}/{pos}' with value '{tmp}' is already defined with the value '{strData}'";
+                                errorMsg = $"Composer: The key/pos '{key}/{pos}' with value '{capture}' is already defined with the value '{strData}'";
                                 log.Error(errorMsg);
                                 return false;
                             }
-                            strData = string.IsNullOrEmpty(tmp) ? strData : tmp;
+                            strData = string.IsNullOrEmpty(capture) ? strData : capture;
                             index += arg1Length;
                         }
                         else
