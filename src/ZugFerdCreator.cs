@@ -276,9 +276,9 @@ namespace ZUGFeRDComposer
             }
 
             // BT-81
-            var cd = ParsePaymentMeansCode(ContentExtractor.AllowedKeys.payment_means_type_code); // PaymentMeansTypeCodes.SEPACreditTransfer
+            var paymentMeansCode = ParsePaymentMeansCode(ContentExtractor.AllowedKeys.payment_means_type_code); // PaymentMeansTypeCodes.SEPACreditTransfer
             // BT-82
-            var paymentMeansTest = _ext.GetKey(ContentExtractor.AllowedKeys.payment_means_text); // "Überweisung",
+            var paymentMeansText = _ext.GetKey(ContentExtractor.AllowedKeys.payment_means_text); // "Überweisung",
             // BT-89
             var mandateRef = _ext.GetKey(ContentExtractor.AllowedKeys.payment_mandate_reference_identifier);
             // BT-90
@@ -286,14 +286,14 @@ namespace ZUGFeRDComposer
             // BT-83
             var remInfo = _ext.GetKey(ContentExtractor.AllowedKeys.payment_remittance_information); // "Verwendungszweck"
             // BT-84
-            var debitorIban = _ext.GetKey(ContentExtractor.AllowedKeys.payment_account_identifier); // "IBAN" (enum PaymentMeansSEPA),
+            var accountIban = _ext.GetKey(ContentExtractor.AllowedKeys.payment_account_identifier); // "IBAN" (enum PaymentMeansSEPA),
             // BT-85
-            var debitorName = _ext.GetKey(ContentExtractor.AllowedKeys.payment_account_name); // "Kontoinhaber",
+            var accountName = _ext.GetKey(ContentExtractor.AllowedKeys.payment_account_name); // "Kontoinhaber",
             // BT-86
             var bic = _ext.GetKey(ContentExtractor.AllowedKeys.payment_service_provider_identifier); // "BIC" 
-            desc.SetPaymentMeans(cd, paymentMeansTest, creditorRefId, mandateRef);
+            desc.SetPaymentMeans(paymentMeansCode, paymentMeansText, creditorRefId, mandateRef);
 
-            desc.AddCreditorFinancialAccount(debitorIban, bic, null, null, null, debitorName);
+            desc.AddCreditorFinancialAccount(accountIban, bic, null, null, null, accountName);
             return true;
         }
 
@@ -353,12 +353,12 @@ namespace ZUGFeRDComposer
             // BT-152
             var perLineTaxRate = ParseDecimal(ContentExtractor.AllowedKeys.item_tax_rate, pos, true) ?? 0;
             // Check if discount or charge is to be applied and calculate it
-            if (!GetAllowanceChargeForLine(pos, calculatedNetAmount, out var isDiscount, out var lineDiscount,
-                out var lineCharge, out var lineAllowanceChargeReason, out errorMsg)) return false;
+            if (!GetAllowanceChargeForLine(pos, calculatedNetAmount, out var isDiscount, out var allowanceChargePercent,
+                out var allowanceChargeAmount, out var lineAllowanceChargeReason, out errorMsg)) return false;
 
             // Add to net net amoutn of line
             var unchangedNetAmount = calculatedNetAmount;
-            calculatedNetAmount += isDiscount ? -lineCharge : lineCharge;
+            calculatedNetAmount += isDiscount ? -allowanceChargeAmount : allowanceChargeAmount;
 
             // BT-148: Always the same as item amount - undiscounted no allowances!
             var grossUnitPrice = unchangedNetAmount / quantity;
@@ -372,18 +372,18 @@ namespace ZUGFeRDComposer
                 // Item VAT rate
                 perLineTaxRate);
             // Add discount/charge to line if needed
-            if (lineCharge != 0)
+            if (allowanceChargeAmount != 0)
             {
                 if (isDiscount)
                 {
                     // The base passed is the line net before the allowance, so base times percent
                     // matches the amount.
-                    item.AddSpecifiedTradeAllowance(currencyCode, unchangedNetAmount, lineCharge, lineDiscount,
+                    item.AddSpecifiedTradeAllowance(currencyCode, unchangedNetAmount, allowanceChargeAmount, allowanceChargePercent,
                         lineAllowanceChargeReason);
                 }
                 else
                 {
-                    item.AddSpecifiedTradeCharge(currencyCode, unchangedNetAmount, lineCharge, lineDiscount,
+                    item.AddSpecifiedTradeCharge(currencyCode, unchangedNetAmount, allowanceChargeAmount, allowanceChargePercent,
                         lineAllowanceChargeReason);
                 }
             }
@@ -544,21 +544,21 @@ namespace ZUGFeRDComposer
 
 
             // Check charge values (item) 
-            var lineAllowImByAmount =
+            var lineAllowanceChargeByAmount =
                 ParseDecimal(ContentExtractor.AllowedKeys.item_allowance_charge_amount, pos);
-            var lineAllowImByPercent =
+            var lineAllowanceChargeByPercent =
                 ParseDecimal(ContentExtractor.AllowedKeys.item_allowance_charge_percent, pos);
             var lineAllowanceChargeReason =
                 _ext.GetKey(ContentExtractor.AllowedKeys.item_allowance_charge_reason, pos);
 
-            if (lineAllowImByAmount != null && lineAllowImByAmount == 0)
+            if (lineAllowanceChargeByAmount != null && lineAllowanceChargeByAmount == 0)
             {
-                lineAllowImByAmount = null;
+                lineAllowanceChargeByAmount = null;
             }
 
-            if (lineAllowImByPercent != null && lineAllowImByPercent == 0)
+            if (lineAllowanceChargeByPercent != null && lineAllowanceChargeByPercent == 0)
             {
-                lineAllowImByPercent = null;
+                lineAllowanceChargeByPercent = null;
             }
 
             if (discountByAmount != null && discountByPercent != null)
@@ -574,7 +574,7 @@ namespace ZUGFeRDComposer
                 return false;
             }
 
-            if (lineAllowImByAmount != null && lineAllowImByPercent != null)
+            if (lineAllowanceChargeByAmount != null && lineAllowanceChargeByPercent != null)
             {
                 errorMsg =
                     $"Composer: 'item_allowance_charge_amount' and 'item_allowance_charge_percent' are both set for item:{pos}";
@@ -583,8 +583,8 @@ namespace ZUGFeRDComposer
 
             // At most one of the six allowance and charge fields may be set per line. Zero values
             // were turned into null above, so a 0 entry does not count as set.
-            if (((discountByAmount != null) ? 1 : 0) + ((discountByPercent != null) ? 1 : 0) + ((chargeByAmount != null) ? 1 : 0) + ((chargeByPercent != null) ? 1 : 0) + ((lineAllowImByAmount != null) ? 1 : 0) +
-                ((lineAllowImByPercent != null) ? 1 : 0) >
+            if (((discountByAmount != null) ? 1 : 0) + ((discountByPercent != null) ? 1 : 0) + ((chargeByAmount != null) ? 1 : 0) + ((chargeByPercent != null) ? 1 : 0) + ((lineAllowanceChargeByAmount != null) ? 1 : 0) +
+                ((lineAllowanceChargeByPercent != null) ? 1 : 0) >
                 1)
             {
                 errorMsg =
@@ -593,8 +593,8 @@ namespace ZUGFeRDComposer
             }
 
             // Only handle amount or percent (only first found is taken)
-            if (((discountByAmount != null) ? 1 : 0) + ((discountByPercent != null) ? 1 : 0) + ((chargeByAmount != null) ? 1 : 0) + ((chargeByPercent != null) ? 1 : 0) + ((lineAllowImByAmount != null) ? 1 : 0) +
-                ((lineAllowImByPercent != null) ? 1 : 0) >
+            if (((discountByAmount != null) ? 1 : 0) + ((discountByPercent != null) ? 1 : 0) + ((chargeByAmount != null) ? 1 : 0) + ((chargeByPercent != null) ? 1 : 0) + ((lineAllowanceChargeByAmount != null) ? 1 : 0) +
+                ((lineAllowanceChargeByPercent != null) ? 1 : 0) >
                 0)
             {
                 // Discount
@@ -673,25 +673,25 @@ namespace ZUGFeRDComposer
                     reason = chargeReason;
                 }
                 // Charge or discount
-                else if (lineAllowImByAmount != null || lineAllowImByPercent != null)
+                else if (lineAllowanceChargeByAmount != null || lineAllowanceChargeByPercent != null)
                 {
-                    if (lineAllowImByAmount != null)
+                    if (lineAllowanceChargeByAmount != null)
                     {
                         // In the combined field the sign chooses the kind: negative means
                         // discount, positive or zero means charge. The amount is made positive at
                         // the end.
-                        isDiscount = lineAllowImByAmount < 0;
-                        unrounded = (lineAllowImByAmount.Value);
+                        isDiscount = lineAllowanceChargeByAmount < 0;
+                        unrounded = (lineAllowanceChargeByAmount.Value);
                         amount = decimal.Round(unrounded, 2, MidpointRounding.AwayFromZero);
                         unroundedPercent = Math.Abs(amount) / netAmount * 100;
                         percent = decimal.Round(unroundedPercent, 2, MidpointRounding.AwayFromZero);
                     }
                     else
                     {
-                        isDiscount = lineAllowImByPercent < 0;
-                        unroundedPercent = lineAllowImByPercent.Value;
-                        percent = decimal.Round(lineAllowImByPercent.Value, 2, MidpointRounding.AwayFromZero);
-                        unrounded = netAmount * lineAllowImByPercent.Value / 100;
+                        isDiscount = lineAllowanceChargeByPercent < 0;
+                        unroundedPercent = lineAllowanceChargeByPercent.Value;
+                        percent = decimal.Round(lineAllowanceChargeByPercent.Value, 2, MidpointRounding.AwayFromZero);
+                        unrounded = netAmount * lineAllowanceChargeByPercent.Value / 100;
                         amount = decimal.Round(unrounded, 2, MidpointRounding.AwayFromZero);
                     }
 
@@ -764,12 +764,12 @@ namespace ZUGFeRDComposer
 
 
             // Check charge values (item) 
-            var lineAllowImByAmount = ParseDecimal(ContentExtractor.AllowedKeys.allowance_charge_amount, 0);
-            var lineAllowImByPercent = ParseDecimal(ContentExtractor.AllowedKeys.allowance_charge_percent, 0);
-            var lineAllowanceChargeReason = _ext.GetKey(ContentExtractor.AllowedKeys.allowance_charge_reason, 0);
-            var lineAllowanceChargeTaxCategoryCode =
+            var allowanceChargeByAmount = ParseDecimal(ContentExtractor.AllowedKeys.allowance_charge_amount, 0);
+            var allowanceChargeByPercent = ParseDecimal(ContentExtractor.AllowedKeys.allowance_charge_percent, 0);
+            var allowanceChargeReason = _ext.GetKey(ContentExtractor.AllowedKeys.allowance_charge_reason, 0);
+            var allowanceChargeTaxCategoryCode =
                 ParseTaxCategoryCodes(ContentExtractor.AllowedKeys.allowance_charge_tax_category_code, 0);
-            var lineAllowanceChargeTaxRate = ParseDecimal(ContentExtractor.AllowedKeys.allowance_charge_tax_rate, 0);
+            var allowanceChargeTaxRate = ParseDecimal(ContentExtractor.AllowedKeys.allowance_charge_tax_rate, 0);
 
             if (discountByAmount != null && discountByPercent != null)
             {
@@ -783,15 +783,15 @@ namespace ZUGFeRDComposer
                 return false;
             }
 
-            if (lineAllowImByAmount != null && lineAllowImByPercent != null)
+            if (allowanceChargeByAmount != null && allowanceChargeByPercent != null)
             {
                 errorMsg =
                     "Composer: 'allowance_charge_amount' and 'allowance_charge_percent' are both set for total discount/charge";
                 return false;
             }
 
-            if (((discountByAmount != null) ? 1 : 0) + ((discountByPercent != null) ? 1 : 0) + ((chargeByAmount != null) ? 1 : 0) + ((chargeByPercent != null) ? 1 : 0) + ((lineAllowImByAmount != null) ? 1 : 0) +
-                ((lineAllowImByPercent != null) ? 1 : 0) >
+            if (((discountByAmount != null) ? 1 : 0) + ((discountByPercent != null) ? 1 : 0) + ((chargeByAmount != null) ? 1 : 0) + ((chargeByPercent != null) ? 1 : 0) + ((allowanceChargeByAmount != null) ? 1 : 0) +
+                ((allowanceChargeByPercent != null) ? 1 : 0) >
                 1)
             {
                 errorMsg =
@@ -800,8 +800,8 @@ namespace ZUGFeRDComposer
             }
 
             // Only handle amount or percent (only first found is taken)
-            if (((discountByAmount != null) ? 1 : 0) + ((discountByPercent != null) ? 1 : 0) + ((chargeByAmount != null) ? 1 : 0) + ((chargeByPercent != null) ? 1 : 0) + ((lineAllowImByAmount != null) ? 1 : 0) +
-                ((lineAllowImByPercent != null) ? 1 : 0) >
+            if (((discountByAmount != null) ? 1 : 0) + ((discountByPercent != null) ? 1 : 0) + ((chargeByAmount != null) ? 1 : 0) + ((chargeByPercent != null) ? 1 : 0) + ((allowanceChargeByAmount != null) ? 1 : 0) +
+                ((allowanceChargeByPercent != null) ? 1 : 0) >
                 0)
             {
                 // Discount
@@ -877,27 +877,27 @@ namespace ZUGFeRDComposer
                     reason = chargeReason;
                 }
                 // Charge or discount
-                else if (lineAllowImByAmount != null || lineAllowImByPercent != null)
+                else if (allowanceChargeByAmount != null || allowanceChargeByPercent != null)
                 {
-                    if (lineAllowImByAmount != null)
+                    if (allowanceChargeByAmount != null)
                     {
                         // Sign-based kind, as in the per-line combined field: negative means
                         // discount.
-                        isDiscount = lineAllowImByAmount < 0;
-                        amount = decimal.Round(lineAllowImByAmount.Value, 2, MidpointRounding.AwayFromZero);
+                        isDiscount = allowanceChargeByAmount < 0;
+                        amount = decimal.Round(allowanceChargeByAmount.Value, 2, MidpointRounding.AwayFromZero);
                         percent = decimal.Round(Math.Abs(amount) / netAmount * 100, 2, MidpointRounding.AwayFromZero);
                     }
                     else
                     {
-                        isDiscount = lineAllowImByPercent < 0;
-                        percent = decimal.Round(lineAllowImByPercent.Value, 2, MidpointRounding.AwayFromZero);
+                        isDiscount = allowanceChargeByPercent < 0;
+                        percent = decimal.Round(allowanceChargeByPercent.Value, 2, MidpointRounding.AwayFromZero);
                         amount = decimal.Round(
-                            netAmount * lineAllowImByPercent.Value / 100, 2, MidpointRounding.AwayFromZero);
+                            netAmount * allowanceChargeByPercent.Value / 100, 2, MidpointRounding.AwayFromZero);
                     }
 
-                    taxRate = lineAllowanceChargeTaxRate;
-                    taxCategoryCode = lineAllowanceChargeTaxCategoryCode;
-                    reason = lineAllowanceChargeReason;
+                    taxRate = allowanceChargeTaxRate;
+                    taxCategoryCode = allowanceChargeTaxCategoryCode;
+                    reason = allowanceChargeReason;
                 }
 
                 // Tax rate and tax category code are optional in body => use item 0 as default
@@ -935,9 +935,9 @@ namespace ZUGFeRDComposer
                 {
                     reason = chargeReason;
                 }
-                else if (!string.IsNullOrEmpty(lineAllowanceChargeReason))
+                else if (!string.IsNullOrEmpty(allowanceChargeReason))
                 {
-                    reason = lineAllowanceChargeReason;
+                    reason = allowanceChargeReason;
                 }
                 else
                 {
@@ -1027,7 +1027,7 @@ namespace ZUGFeRDComposer
                 if (!HandleTotalAllowanceCharge(desc, taxtype, currencyCode, vatValues, lineTotal, out discountTotal,
                     out chargeTotal, out errorMsg)) return false;
 
-                decimal taxCategoryApplicablePercentSum = 0;
+                decimal taxTotal = 0;
                 foreach (var vatValue in vatValues)
                 {
                     // VAT exemption reason (text and code)
@@ -1084,7 +1084,7 @@ namespace ZUGFeRDComposer
 
                     // The tax total is the sum of the rounded per-entry taxes, not net total times
                     // rate.
-                    taxCategoryApplicablePercentSum += vatValue.taxSum;
+                    taxTotal += vatValue.taxSum;
                 }
 
                 // Total amounts
@@ -1103,14 +1103,14 @@ namespace ZUGFeRDComposer
                 // Not shown/checked in ZUGFeRD PDF-Viewer.
 
                 // BT-112: GrandTotalAmount: (Sum) Invoice total amount with VAT. Calculation
-                var grandTotal = lineTotal + chargeTotal - discountTotal;
+                var taxBasisTotal = lineTotal + chargeTotal - discountTotal;
                 log.Debug(
-                    $"Composer: Tax base: lineTotal + chargeTotal - discountTotal {lineTotal.ToCIString()} + {chargeTotal.ToCIString()} - {discountTotal.ToCIString()} = {grandTotal.ToCIString()} ");
+                    $"Composer: Tax base: lineTotal + chargeTotal - discountTotal {lineTotal.ToCIString()} + {chargeTotal.ToCIString()} - {discountTotal.ToCIString()} = {taxBasisTotal.ToCIString()} ");
 
                 // Calc Grandtotal
-                var grandTotalGross = grandTotal + taxCategoryApplicablePercentSum;
+                var grandTotalGross = taxBasisTotal + taxTotal;
                 log.Debug(
-                    $"Composer: Grand Total: Tax base + tax Total =  {grandTotal.ToCIString()} + {taxCategoryApplicablePercentSum.ToCIString()} = {grandTotalGross.ToCIString()}");
+                    $"Composer: Grand Total: Tax base + tax Total =  {taxBasisTotal.ToCIString()} + {taxTotal.ToCIString()} = {grandTotalGross.ToCIString()}");
 
                 var totalWithoutVatProvided = ParseDecimal(ContentExtractor.AllowedKeys.total_without_vat, 0);
                 var totalWithVatProvided = ParseDecimal(ContentExtractor.AllowedKeys.total_with_vat, 0);
@@ -1127,10 +1127,10 @@ namespace ZUGFeRDComposer
                 // tolerance. The net total (BT-109) is the tax base after total allowances and
                 // charges.
                 if (totalWithoutVatProvided != null &&
-                    Math.Abs(totalWithoutVatProvided.Value - grandTotal) > sumTolerance)
+                    Math.Abs(totalWithoutVatProvided.Value - taxBasisTotal) > sumTolerance)
                 {
                     errorMsg =
-                        $"Composer: Total sum without vat differs from calculated value:BT-{BTNumber.Get(ContentExtractor.AllowedKeys.total_without_vat)}!  {totalWithoutVatProvided.Value} != {grandTotal}";
+                        $"Composer: Total sum without vat differs from calculated value:BT-{BTNumber.Get(ContentExtractor.AllowedKeys.total_without_vat)}!  {totalWithoutVatProvided.Value} != {taxBasisTotal}";
                     return false;
                 }
 
@@ -1153,7 +1153,7 @@ namespace ZUGFeRDComposer
                 // consumers of the extractor see the calculated values.
                 if (totalWithoutVatProvided == null)
                 {
-                    _ext.SetKey(ContentExtractor.AllowedKeys.total_without_vat, grandTotal.ToString(_formatInfo));
+                    _ext.SetKey(ContentExtractor.AllowedKeys.total_without_vat, taxBasisTotal.ToString(_formatInfo));
                 }
 
                 if (totalWithVatProvided == null)
@@ -1170,8 +1170,8 @@ namespace ZUGFeRDComposer
                 desc.SetTotals(lineTotal,
                     chargeTotal,
                     discountTotal,
-                    grandTotal,
-                    taxCategoryApplicablePercentSum,
+                    taxBasisTotal,
+                    taxTotal,
                     grandTotalGross,
                     totalAmountAlreadyPaid, // Prepaid amount
                     totalToPayCalc,
@@ -1228,9 +1228,9 @@ namespace ZUGFeRDComposer
 
             // Enum names are matched case-insensitively; an unknown value throws rather than
             // returning null.
-            if (Enum<T>.TryParseExact(value, true, out T paymentMeansTypeCode))
+            if (Enum<T>.TryParseExact(value, true, out T parsedValue))
             {
-                return paymentMeansTypeCode;
+                return parsedValue;
             }
 
             throw new Exception(GetBaseErrorMsg(key, pos) + $"cannot parse '{value}'");
@@ -1309,8 +1309,6 @@ namespace ZUGFeRDComposer
 
         private decimal? ParseDecimal(ContentExtractor.AllowedKeys key, int pos = 0, bool required = false)
         {
-            // Unused here; parsing relies on _formatInfo, which is set by DetectNumberFormat.
-            var number_format = _ext.GetKey(ContentExtractor.AllowedKeys.number_format);
             var value = _ext.GetKey(key, pos);
             if (value == null)
             {
@@ -1324,8 +1322,8 @@ namespace ZUGFeRDComposer
             {
                 // NumberOnly filters the raw text first; if nothing numeric remains, the value
                 // counts as missing.
-                var first = Extensions.NumberOnly(value);
-                if (string.IsNullOrEmpty(first))
+                var number = Extensions.NumberOnly(value);
+                if (string.IsNullOrEmpty(number))
                 {
                     if (!required)
                     {
@@ -1335,7 +1333,7 @@ namespace ZUGFeRDComposer
                     throw new Exception(GetBaseErrorMsg(key, pos) + "is required");
                 }
 
-                return decimal.Parse(first, _formatInfo);
+                return decimal.Parse(number, _formatInfo);
             }
             catch (Exception ex)
             {
