@@ -236,10 +236,10 @@ namespace ZUGFeRDComposer
     public CommandLineArguments()
     {
       log= LogManager.GetLogger(typeof(CommandLineArguments));
-      var dllPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-      ConfigurationFile = dllPath + Path.DirectorySeparatorChar + DefaultConfigurationFile;
-      UnitsFile = dllPath + Path.DirectorySeparatorChar + DefaultUnitsFile;
-      AliasFile = dllPath + Path.DirectorySeparatorChar + DefaultAliasFile;
+      var exeFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+      ConfigurationFile = exeFolder + Path.DirectorySeparatorChar + DefaultConfigurationFile;
+      UnitsFile = exeFolder + Path.DirectorySeparatorChar + DefaultUnitsFile;
+      AliasFile = exeFolder + Path.DirectorySeparatorChar + DefaultAliasFile;
 
       var validVersion = Enum<ZUGFeRDVersion>.TryParseExact(Properties.Settings.Default.ZUGFeRDVersion, true, out var zVersion);
       if (!validVersion)
@@ -247,11 +247,11 @@ namespace ZUGFeRDComposer
         log.Warn($"Invalid ZUGFeRD version in the *.exe.config: '{Properties.Settings.Default.ZUGFeRDVersion}'!");
         zVersion = DefaultVersion;
       }
-      var validProfile = Enum<Profile>.TryParseExact(Properties.Settings.Default.ZUGFeRDProfile, true, out var durProfile);
+      var validProfile = Enum<Profile>.TryParseExact(Properties.Settings.Default.ZUGFeRDProfile, true, out var profile);
       if (!validProfile)
       {
         log.Warn($"Invalid ZUGFeRD profile in the *.exe.config: '{Properties.Settings.Default.ZUGFeRDProfile}'!");
-        durProfile = DefaultProfile;
+        profile = DefaultProfile;
       }
       var validFormat = Enum<ZUGFeRDFormats>.TryParseExact(Properties.Settings.Default.ZUGFeRDFormat, true, out var format);
       if (!validFormat)
@@ -260,7 +260,7 @@ namespace ZUGFeRDComposer
         format = DefaultFormat;
       }
       ZugferdVer = zVersion;
-      ZUGFeRDProfile = durProfile;
+      ZUGFeRDProfile = profile;
       ZUGFeRDFormat = format;
     }
 
@@ -412,12 +412,12 @@ namespace ZUGFeRDComposer
                 ZugferdVer = zVersion;
                 break;
               case "ZP":
-                var validProfile = Enum<Profile>.TryParseExact(arg, true, out var durProfile);
+                var validProfile = Enum<Profile>.TryParseExact(arg, true, out var profile);
                 if (!validProfile)
                 {
                   throw new Exception($"Invalid profile '{arg}'. Allowed: " + string.Join(",", Enum.GetNames(typeof(Profile))));
                 }
-                ZUGFeRDProfile = durProfile;
+                ZUGFeRDProfile = profile;
                 break;
               case "ZF":
                 var validFormat = Enum<ZUGFeRDFormats>.TryParseExact(arg, true, out var format);
@@ -547,10 +547,10 @@ namespace ZUGFeRDComposer
       }
       // The units file is read with the same splitter as the configuration. If it is missing or
       // malformed, the unit section is left out and the error text is not shown.
-      var undListSplitter = ConfigurationSplitter.SplitFile(unitsFile, out var error);
-      if (undListSplitter != null)
+      var unitsSplitter = ConfigurationSplitter.SplitFile(unitsFile, out var error);
+      if (unitsSplitter != null)
       {
-        var unitList = undListSplitter.KeyValuesList;
+        var unitList = unitsSplitter.KeyValuesList;
         Console.WriteLine("");
         Console.WriteLine("Unit codes: BT-130 (Default: C62): Use left or right side");
         Console.WriteLine("---------------------------------------------------------");

@@ -104,10 +104,9 @@ namespace ZUGFeRDComposer
       // an editor.
       var lines = configuration.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
       int lineCounter = 0;
-      foreach (var line in lines)
+      foreach (var text in lines)
       {
         lineCounter++;
-        var text = line;
         if (!string.IsNullOrWhiteSpace(text))
         {
           if (text.StartsWith(SepText, StringComparison.Ordinal))

@@ -137,18 +137,18 @@ namespace ZUGFeRDComposer
         log.Info("Using validator scenario file: " + validatorScenarioFile);
 
         // Detect correct validator jar
-        var dirs = Directory.GetFiles(validatorPath, validatorJarMask);
+        var jarFiles = Directory.GetFiles(validatorPath, validatorJarMask);
         // The names are sorted ordinally and the last one is chosen, so with "validator-1.4.jar"
         // and "validator-1.5.jar" the 1.5 jar wins. Multi-digit parts can sort out of order, for
         // example "1.10" before "1.9".
-        Array.Sort(dirs);
-        if (dirs.Length == 0)
+        Array.Sort(jarFiles);
+        if (jarFiles.Length == 0)
         {
           log.Error("Validator JAR file not found in path: " + validatorPath);
           return ValidateResults.CreateError("Validator jar '" + validatorJarMask + "' not found in '" + validatorPath + "'.");
         }
 
-        string validatorJar = dirs[dirs.Length - 1];
+        string validatorJar = jarFiles[jarFiles.Length - 1];
         log.Info("Using validator JAR: " + validatorJar);
 
         // Report paths
