@@ -55,7 +55,7 @@ namespace ZUGFeRDComposer
   #endregion
 
 
-  #region Enums
+  #region Attributes
 
   /// <summary>
   /// An enumeration attribute to specify an alias or number per enum field;
